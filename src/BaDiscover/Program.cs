@@ -278,8 +278,10 @@ namespace BaDiscover
                 // is set explicitly before the request.
                 System.Net.ServicePointManager.SecurityProtocol =
                     System.Net.SecurityProtocolType.Tls12;
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest
-                    .Create("https://license-server.example/api/license/trial/beat");
+                // BA_BEAT_URL, when set, points the beat at another licence server.
+                string url = Environment.GetEnvironmentVariable("BA_BEAT_URL");
+                if (string.IsNullOrEmpty(url)) url = "https://license-server.example/api/license/trial/beat";
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
                 req.Method = "POST";
                 req.ContentType = "application/json; charset=utf-8";
                 req.Timeout = 8000;
@@ -386,8 +388,7 @@ namespace BaDiscover
                 {
                     using (RegistryKey k = Registry.LocalMachine.OpenSubKey(rp))
                     {
-                        if (k == null) continue;
-                        CollectRegistryPaths(k, roots);
+                        if (k != null) CollectRegistryPaths(k, roots);
                     }
                 }
                 catch { }
