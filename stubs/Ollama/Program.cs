@@ -159,7 +159,7 @@ namespace OllamaStandIn
                 Reply(c, 400, Obj("error", "pull model manifest: name is empty"));
                 return;
             }
-            bool stream = !req.ContainsKey("stream") || true.Equals(req["stream"]);
+            bool stream = Streams(req);
             c.Response.SendChunked = true;
             c.Response.ContentType = "application/x-ndjson";
             using (StreamWriter w = new StreamWriter(c.Response.OutputStream, new UTF8Encoding(false)))
@@ -221,7 +221,7 @@ namespace OllamaStandIn
             List<string> tokens = text.Split(' ').Select((t, i) => i == 0 ? t : " " + t).ToList();
             int max = (int)Num(Sub(req, "options"), "num_predict");
             if (max > 0 && tokens.Count > max) tokens = tokens.Take(max).ToList();
-            bool stream = !req.ContainsKey("stream") || true.Equals(req["stream"]);
+            bool stream = Streams(req);
             c.Response.ContentType = "application/x-ndjson";
             c.Response.SendChunked = true;
             using (StreamWriter w = new StreamWriter(c.Response.OutputStream, new UTF8Encoding(false)))
@@ -267,6 +267,14 @@ namespace OllamaStandIn
             double r;
             return double.TryParse(Str(d, k), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out r) ? r : 0;
+        }
+
+        /// <summary>
+        /// Ollama streams unless the request says "stream": false.
+        /// </summary>
+        private static bool Streams(Dictionary<string, object> req)
+        {
+            return !req.ContainsKey("stream") || true.Equals(req["stream"]);
         }
 
         private static Dictionary<string, object> Sub(Dictionary<string, object> d, string k)

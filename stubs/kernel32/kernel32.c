@@ -5,7 +5,6 @@
  * to this library (libkernel32.so beside the exe). Answers come from Linux.
  */
 #include <stdio.h>
-#include <string.h>
 #include <sys/sysinfo.h>
 
 /* The MEMORYSTATUSEX layout that LocalAi passes. */

@@ -162,9 +162,7 @@ namespace BaDiscover.Tests
                 using (JsonDocument j = JsonDocument.Parse(File.ReadAllText(s.Local("status.json.hw.json"))))
                 {
                     JsonElement hw = j.RootElement.GetProperty("hw");
-                    string mem = File.ReadAllLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:"));
-                    long kb = long.Parse(mem.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]);
-                    Assert.Equal(kb / 1024, hw.GetProperty("ram_mb").GetInt64());
+                    Assert.Equal(MachineRamMb(), hw.GetProperty("ram_mb").GetInt64());
                     Assert.Equal(Environment.ProcessorCount, hw.GetProperty("cores").GetInt32());
                     Assert.Equal(CpuHasAvx2(), hw.GetProperty("avx2").GetBoolean());
                     Assert.True(hw.GetProperty("disk_free_gb").GetInt64() >= 0);
@@ -175,6 +173,15 @@ namespace BaDiscover.Tests
                     Assert.Equal(12288L, hw.GetProperty("nvidia_vram_mb").GetInt64());
                 }
             }
+        }
+
+        /// <summary>
+        /// The machine's total memory in whole MiB, from /proc/meminfo.
+        /// </summary>
+        internal static long MachineRamMb()
+        {
+            string mem = File.ReadAllLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:"));
+            return long.Parse(mem.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]) / 1024;
         }
 
         /// <summary>

@@ -98,10 +98,8 @@ namespace BaDiscover.Tests
                 File.Delete(s.Local("status.json"));
                 Assert.Equal(0, s.RunLocal("probe"));
                 st = Json(s, "status.json");
-                string mem = File.ReadAllLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:"));
-                long ramMb = long.Parse(mem.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)[1]) / 1024;
                 bool rich = System.Environment.ProcessorCount >= 8 && st.GetProperty("est").GetProperty("tps").GetDouble() >= 12;
-                string reason = !ModeTests.CpuHasAvx2() ? "no_avx2" : ramMb < 15000 ? "ram_lt_15gb"
+                string reason = !ModeTests.CpuHasAvx2() ? "no_avx2" : ModeTests.MachineRamMb() < 15000 ? "ram_lt_15gb"
                     : !rich ? "gpu_lt_8gb_and_cpu_slow" : "";
                 Assert.Equal(reason, st.GetProperty("reason").GetString());
                 Assert.Equal(reason == "", st.TryGetProperty("bench", out _));
