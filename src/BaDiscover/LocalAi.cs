@@ -1215,10 +1215,13 @@ namespace BaDiscover
                 {
                     bool got = false;
                     // Taking and releasing the setup mutex waits up to 30 s for setup to end. An
-                    // abandoned mutex means setup died, so it counts as taken.
+                    // abandoned mutex means setup died, so it counts as taken. A setup still
+                    // running after that would write its state over the removal, so nothing is
+                    // removed.
                     try { got = m.WaitOne(30000); }
                     catch (AbandonedMutexException) { got = true; }
                     if (got) { try { m.ReleaseMutex(); } catch { } }
+                    else throw new TimeoutException();
                 }
 
                 Dictionary<string, object> mk = Read(MarkerFile);

@@ -24,7 +24,7 @@ namespace BaDiscover
             return s;
         }
 
-        static void WriteReport(string outPath, string text, string view)
+        static bool WriteReport(string outPath, string text, string view)
         {
             // UTF-16 little-endian with a BOM. The UTF-8 copy is written with a BOM too.
             var utf16 = new UnicodeEncoding(false, true);
@@ -39,7 +39,7 @@ namespace BaDiscover
             }
             catch { }
 
-            if (string.IsNullOrEmpty(outPath)) return;
+            if (string.IsNullOrEmpty(outPath)) return true;
             try
             {
                 string dir = Path.GetDirectoryName(outPath);
@@ -48,7 +48,8 @@ namespace BaDiscover
                 File.WriteAllText(outPath + ".utf8.txt", text, utf8);
                 if (view != null) File.WriteAllText(outPath + ".view.txt", view, utf16);
             }
-            catch { }
+            catch { return false; }
+            return true;
         }
 
         static int Main(string[] args)
@@ -110,7 +111,8 @@ namespace BaDiscover
 
             string view = null;
             try { view = BuildView(raw); } catch { view = null; }
-            WriteReport(outPath, raw, view);
+            // The caller reads the -o file, so failing to write it is an error too.
+            if (!WriteReport(outPath, raw, view)) code = 1;
             return code;
         }
 
@@ -523,6 +525,8 @@ namespace BaDiscover
                     // connect string plus name.
                     if (!seenV8i.Add(e.Connect + "\t" + e.Name)) continue;
                     string path = ExtractFilePath(e.Connect);
+                    // A drive root keeps its backslash: a bare "C:" is that drive's current folder.
+                    if (path.Length == 2 && path[1] == ':') path += "\\";
                     bool exists = false;
                     string ed = "не определена";
                     string cfg = "";
@@ -567,7 +571,9 @@ namespace BaDiscover
                             var fromLog = DetectEditionFromLogs(path);
                             if (fromLog.Edition == "не определена")
                             {
-                                var d = DetectEdition(cd, e.Name);
+                                Det d;
+                                try { d = DetectEdition(cd, e.Name); }
+                                catch (Exception ex) { d = new Det { Edition = "не определена", Config = "", Note = "файл ИБ не прочитан: " + ex.Message }; }
                                 ed = d.Edition;
                                 cfg = d.Config;
                                 note = d.Note;

@@ -88,6 +88,25 @@ namespace BaDiscover.Tests
         }
 
         [Fact]
+        public void Report_KeepsGoingPastADriveRootAndAnUnreadableFile()
+        {
+            using (Sandbox s = new Sandbox())
+            {
+                // A link to itself is listed but can't be opened, like a file a session holds.
+                Directory.CreateDirectory(Path.Combine(s.Root, "bases", "Held"));
+                File.CreateSymbolicLink(Path.Combine(s.Root, "bases", "Held", "1Cv8.1CD"), "1Cv8.1CD");
+                s.Write("users/alice/AppData/Roaming/1C/1CEStart/ibases.v8i", "[Root]\r\nConnect=File=\"C:\\\";\r\n"
+                    + "[Held]\r\nConnect=File=\"" + s.Root + "\\bases\\Held\";\r\n");
+                var r = s.Run();
+                Assert.Equal(0, r.Code);
+                Assert.Equal(new[] { "C:\\", "не определена", "", "missing", "диск недоступен" }, Ib(r.Out, "Root").Skip(4).Take(5));
+                string[] held = Ib(r.Out, "Held");
+                Assert.Equal("exists", held[7]);
+                Assert.StartsWith("файл ИБ не прочитан: ", held[8]);
+            }
+        }
+
+        [Fact]
         public void Fast_ReadsOnlyTheLog()
         {
             using (Sandbox s = new Sandbox())
