@@ -633,7 +633,7 @@ namespace BaDiscover
             bool hasModel = installedNow && ModelPresent();
             bool installed = OllamaExe() != null || installedNow;
             // An already downloaded model waives the 12 GB disk rule.
-            bool disk = hasModel || Num(hw, "disk_free_gb") >= 12;
+            bool disk = hasModel || Num(hw, "disk_free_gb") >= MinDiskGb;
             // Eligibility needs AVX2, at least 15000 MB RAM and disk, plus either 7900 MB or more
             // of NVIDIA VRAM or a CPU path of 8+ cores with at least 12 estimated tokens/s.
             bool eligible = avx2 && ramOk && disk && (strong || rich);
