@@ -694,8 +694,7 @@ namespace BaDiscover
             // never benched.
             if (hasModel && needBench && (eligible || force))
             {
-                Dictionary<string, object> r = Bench();
-                old["bench"] = r;
+                old["bench"] = Bench();
             }
             else if (hasModel && needBench && !eligible)
             {

@@ -429,8 +429,7 @@ namespace BaDiscover
             int count = 0;
             foreach (string exe in found)
             {
-                string key = exe;
-                if (!seen.Add(key)) continue;
+                if (!seen.Add(exe)) continue;
                 string ed = ClassifyPlatformExe(exe);
                 // Educational platforms (1cv8t / 1cv8ct / 1cv8st) are excluded
                 if (ed.StartsWith("educ")) continue;
