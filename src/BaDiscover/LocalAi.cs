@@ -421,7 +421,7 @@ namespace BaDiscover
             string cpu = "";
             try
             {
-                cpu = Convert.ToString(Microsoft.Win32.Registry.GetValue(
+                cpu = Convert.ToString(Registry.GetValue(
                     "HKEY_LOCAL_MACHINE\\HARDWARE\\DESCRIPTION\\System\\CentralProcessor\\0",
                     "ProcessorNameString", ""));
             }
@@ -1317,7 +1317,7 @@ namespace BaDiscover
                 r["error"] = ex.GetType().Name;
             }
             // The result goes to its own file, written in both the success and the error case.
-            Write(System.IO.Path.Combine(Dir, "remove.json"), r);
+            Write(Path.Combine(Dir, "remove.json"), r);
 
             // Clears the flag so a later setup or pull is not cancelled by it.
             try { File.Delete(CancelFile); } catch { }

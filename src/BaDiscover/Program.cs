@@ -160,7 +160,7 @@ namespace BaDiscover
             using (var sha = System.Security.Cryptography.SHA256.Create())
             {
                 // Returns 64 lowercase hex characters of the SHA-256 of the UTF-8 bytes.
-                byte[] h = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(s));
+                byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(s));
                 var sb = new StringBuilder();
                 foreach (byte b in h) sb.Append(b.ToString("x2"));
                 return sb.ToString();
