@@ -304,13 +304,13 @@ namespace BaDiscover
             Dictionary<string, object> prev = Read(NetFile);
             Dictionary<string, object> d = new Dictionary<string, object>();
             d["ts"] = Now();
-            long bms;
-            bool cloud = TcpOk(CloudHost, 443, 2500, out bms);
+            long cloudMs;
+            bool cloud = TcpOk(CloudHost, 443, 2500, out cloudMs);
             d["cloud"] = cloud;
             // Counts consecutive failed checks: a success resets it to 0, and a missing or
             // unreadable previous file starts it at 1.
             d["fail_streak"] = cloud ? 0 : (int)Num(prev, "fail_streak") + 1;
-            d["cloud_ms"] = bms;
+            d["cloud_ms"] = cloudMs;
             d["ollama"] = OllamaRunning();
             Write(NetFile, d);
             return 0;
@@ -1337,8 +1337,8 @@ namespace BaDiscover
             r["ts"] = Now();
             // A missing or too small value (below 3) becomes 20 s, and values above 100 become
             // 100, below the 120 s watchdog.
-            int ts = (int)Num(req, "timeout_s");
-            if (ts < 3) ts = 20; if (ts > 100) ts = 100;
+            int timeoutSec = (int)Num(req, "timeout_s");
+            if (timeoutSec < 3) timeoutSec = 20; if (timeoutSec > 100) timeoutSec = 100;
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
@@ -1356,7 +1356,7 @@ namespace BaDiscover
                 opt["top_p"] = 0.1;
                 opt["num_predict"] = 96;
                 body["options"] = opt;
-                string resp = PostJson(OllamaBase + "/api/generate", _js.Serialize(body), ts * 1000);
+                string resp = PostJson(OllamaBase + "/api/generate", _js.Serialize(body), timeoutSec * 1000);
                 Dictionary<string, object> d = _js.DeserializeObject(resp) as Dictionary<string, object>;
                 string a = Str(d, "response");
                 r["response"] = a;
